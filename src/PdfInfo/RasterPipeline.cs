@@ -39,6 +39,9 @@ namespace Calsatix.PdfInfo
                 // The request numbers pages from 1.
                 if (request.Page < 1 || request.Page > document.PageCount) throw new InvalidDataException("PDF 页码无效。");
                 var page = document.Pages[request.Page - 1];
+                // A page without /CropBox is cropped to its /MediaBox; PagePoint and
+                // PixelTransform read the box set here.
+                if (page.CropBox.IsEmpty) page.CropBox = page.MediaBox;
                 var box = page.CropBox;
                 // Both CropBox corners go through PagePoint and the absolute differences give the
                 // displayed size, so width and height swap at 90 or 270 degrees; for example, a
