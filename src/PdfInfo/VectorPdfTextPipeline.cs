@@ -49,7 +49,10 @@ namespace Calsatix.PdfInfo
                     document = FPDF_LoadDocument(request.PdfPath, null);
                     if (document != IntPtr.Zero) page = FPDF_LoadPage(document, request.Page - 1);
                     if (page == IntPtr.Zero) throw new InvalidDataException("PDFium 无法打开此页。");
-                    int size = Math.Max(200, request.RenderTileSize), overlap = Math.Max(100, size / 6);
+                    // A tile is no larger than Recognize's own (TileSize within 600 to 1800), so
+                    // Recognize reads it in one piece and every tile edge is judged below.
+                    int size = Math.Min(Math.Max(200, request.RenderTileSize), Math.Max(600, Math.Min(1800, request.TileSize)));
+                    int overlap = Math.Max(100, size / 6);
                     var xs = RasterOcr.TileStarts(width, size, overlap);
                     var ys = RasterOcr.TileStarts(height, size, overlap); int count = 0;
                     foreach (int y in ys) foreach (int x in xs)
