@@ -3,7 +3,7 @@
  * rendering the page with PDFium and running the same OCR as the raster job. The page is rendered
  * at RenderDpi tile by tile, each tile at most RenderTileSize pixels square and drawn straight into
  * a 24-bit bitmap. Tiles overlap as RasterOcr.Recognize's do, so a text cut by one tile's edge is
- * read whole in its neighbour. The page becomes one PdfRasterImage whose Transform maps page
+ * read whole in a neighbour. The page becomes one PdfRasterImage whose Transform maps page
  * pixels to page millimetres; its texts are filtered and grouped as CompleteImage does, without
  * tracing, since the page's lines are vectors already.
  */
@@ -50,9 +50,10 @@ namespace Calsatix.PdfInfo
                     if (document != IntPtr.Zero) page = FPDF_LoadPage(document, request.Page - 1);
                     if (page == IntPtr.Zero) throw new InvalidDataException("PDFium 无法打开此页。");
                     // A tile is no larger than Recognize's own (TileSize within 600 to 1800), so
-                    // Recognize reads it in one piece and every tile edge is judged below.
+                    // Recognize reads it in one piece and every tile edge is judged below. Tiles
+                    // overlap by half, so a text up to half a tile long lies whole in one of them.
                     int size = Math.Min(Math.Max(200, request.RenderTileSize), Math.Max(600, Math.Min(1800, request.TileSize)));
-                    int overlap = Math.Max(100, size / 6);
+                    int overlap = size / 2;
                     var xs = RasterOcr.TileStarts(width, size, overlap);
                     var ys = RasterOcr.TileStarts(height, size, overlap); int count = 0;
                     foreach (int y in ys) foreach (int x in xs)
