@@ -80,5 +80,41 @@ namespace Calsatix.PdfInfo.Tests
                 Assert.Equal(new[] { 78.3, 132.7 }, bottomRight.Select(v => System.Math.Round(v, 1)));
             }
         }
+
+        [Fact]
+        public void ImagesThatCannotBePlacedFaithfullyLeaveThePageUnsupported()
+        {
+            string folder = Folder();
+            using (var picture = Picture(200, 100, new string[0]))
+            {
+                var image = Image(picture, 100, 100, 200, 100);
+                string pdf = MakePdf(Path.Combine(folder, "odd.pdf"), A4Long, A4Short, 0,
+                    Image(picture, 700, 100, 200, 100),
+                    g => { g.TranslateTransform(400, 0); g.ScaleTransform(-1, 1); image(g); },
+                    g => { g.IntersectClip(new XRect(100, 100, 50, 50)); image(g); });
+                foreach (var (page, warning) in new[] { (1, "图片超出页面裁剪范围，暂使用原生导入以保持版面。"), (2, "镜像或倾斜图片暂使用原生导入。"), (3, "存在自定义裁剪图片，保留原生导入以防越界。") })
+                {
+                    var result = Result(Run("--raster", Request(folder, new PdfRasterRequest { PdfPath = pdf, Page = page, Ocr = false })).Output);
+                    Assert.Equal("unsupported", result.Kind);
+                    Assert.Contains(warning, result.Warnings);
+                    Assert.Empty(result.Images);
+                }
+            }
+        }
+
+        [Fact]
+        public void ReplayReprocessesASavedResult()
+        {
+            string folder = Folder(), png = Path.Combine(folder, "scan.png"), path = Path.Combine(folder, "sample.json");
+            using (var picture = Picture(300, 200, new string[0], g => g.DrawLine(new Pen(Color.Black, 3), 20, 150, 280, 150))) picture.Save(png);
+            var image = new PdfRasterImage { Id = "image-1", OriginalPath = png, Width = 300, Height = 200, OcrCompleted = true, Texts = { new PdfRasterText { Text = "P1", Score = .9, Box = new[] { 20.0, 20, 60, 20, 60, 40, 20, 40 } } } };
+            File.WriteAllText(path, Newtonsoft.Json.JsonConvert.SerializeObject(new PdfRasterResult { Kind = "raster", Images = { image } }));
+            Assert.Equal((0, "Sample reprocessing passed: " + Path.Combine(folder, "sample.verified.json"), ""), Run("--raster-replay-test", path));
+            Assert.Equal("line", Result(Path.Combine(folder, "sample.verified.json")).Images[0].Geometry.Single().Kind);
+            Assert.True(File.Exists(Path.Combine(folder, "verified-image-1.png")));
+            // Without strokes there is nothing to trace, and the check fails.
+            using (var blank = Picture(300, 200, new string[0])) blank.Save(png);
+            Assert.Equal((1, "", "Sample must produce text and geometry."), Run("--raster-replay-test", path));
+        }
     }
 }

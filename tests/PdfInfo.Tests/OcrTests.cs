@@ -69,11 +69,7 @@ namespace Calsatix.PdfInfo.Tests
             Process.Start("chmod", "+x " + copy).WaitForExit();
             try
             {
-                var (folder, result, path) = Raster(Lines, copy);
-                AssertReadAsDrawn(result);
-                var replay = Run("--raster-replay-test", path);
-                Assert.Equal((0, "Sample reprocessing passed: " + Path.Combine(folder, "out", "result.verified.json"), ""), replay);
-                Assert.True(File.Exists(Path.Combine(folder, "out", "verified-image-1.png")));
+                AssertReadAsDrawn(Raster(Lines, copy).Result);
             }
             finally { Process.Start("pkill", "-f " + copy).WaitForExit(); }
         }
