@@ -28,15 +28,15 @@ namespace Calsatix.PdfInfo.Tests
             }
         });
 
-        static (string Folder, PdfRasterResult Result, string Path) Raster(string[] lines, string umi, string language = "English")
+        static PdfRasterResult Raster(string[] lines, string umi, string language = "English")
         {
             string folder = Folder();
             using (var picture = Drawing(lines))
             {
-                string pdf = MakePdf(System.IO.Path.Combine(folder, "scan.pdf"), 841.89, 595.28, 0, Image(picture, 50, 50, 600, 360));
+                string pdf = MakePdf(Path.Combine(folder, "scan.pdf"), 841.89, 595.28, 0, Image(picture, 50, 50, 600, 360));
                 var run = Run("--raster", Request(folder, new PdfRasterRequest { PdfPath = pdf, UmiExecutable = umi, OcrLanguage = language }));
                 Assert.True(run.Code == 0, run.Error);
-                return (folder, Result(run.Output), run.Output);
+                return Result(run.Output);
             }
         }
 
@@ -69,7 +69,7 @@ namespace Calsatix.PdfInfo.Tests
             Process.Start("chmod", "+x " + copy).WaitForExit();
             try
             {
-                AssertReadAsDrawn(Raster(Lines, copy).Result);
+                AssertReadAsDrawn(Raster(Lines, copy));
             }
             finally { Process.Start("pkill", "-f " + copy).WaitForExit(); }
         }
@@ -77,8 +77,8 @@ namespace Calsatix.PdfInfo.Tests
         [Fact]
         public void EngineBesideUmiReadsTextsInTheRequestedLanguage()
         {
-            AssertReadAsDrawn(Raster(Lines, Stub).Result);
-            var russian = Raster(new[] { "НАСОСНАЯ СТАНЦИЯ", "ЗАДВИЖКА ЗАКРЫТА" }, Stub, "Русский").Result;
+            AssertReadAsDrawn(Raster(Lines, Stub));
+            var russian = Raster(new[] { "НАСОСНАЯ СТАНЦИЯ", "ЗАДВИЖКА ЗАКРЫТА" }, Stub, "Русский");
             Assert.Equal(new[] { "НАСОСНАЯ СТАНЦИЯ", "ЗАДВИЖКА ЗАКРЫТА" }, russian.Images[0].Texts.Select(t => t.Text));
         }
 
@@ -86,11 +86,11 @@ namespace Calsatix.PdfInfo.Tests
         public void PageWithoutUmiOrWithoutTextKeepsTheImageWithAWarning()
         {
             string missing = Path.Combine(Folder(), "Umi-OCR");
-            var (_, result, _) = Raster(Lines, missing);
+            var result = Raster(Lines, missing);
             Assert.Contains("未找到 Umi-OCR，请将 Umi-OCR 复制到插件安装目录。原图已保留。", result.Warnings);
             Assert.False(result.Images[0].OcrCompleted);
             Assert.Empty(result.Images[0].Geometry);
-            (_, result, _) = Raster(new string[0], Stub);
+            result = Raster(new string[0], Stub);
             Assert.Contains("图片 1 未识别到文字；未自动矢量化，请先核对清晰度和 OCR 模型。", result.Warnings);
             Assert.True(result.Images[0].OcrCompleted);
             Assert.Empty(result.Images[0].Texts);
