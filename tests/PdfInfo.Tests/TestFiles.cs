@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
@@ -50,11 +49,8 @@ namespace Calsatix.PdfInfo.Tests
             return path;
         }
 
-        internal static Action<XGraphics> Text(double size, double x, double y, params string[] lines) => g =>
-        {
-            var font = new XFont("DejaVu", size);
-            for (int i = 0; i < lines.Length; i++) g.DrawString(lines[i], font, XBrushes.Black, x, y + i * size * 1.6);
-        };
+        internal static Action<XGraphics> Text(double size, double x, double y, string line) =>
+            g => g.DrawString(line, new XFont("DejaVu", size), XBrushes.Black, x, y);
 
         internal static Action<XGraphics> Image(Bitmap bitmap, double x, double y, double width, double height) => g =>
         {
