@@ -2,11 +2,11 @@
  * Defines the request and result shapes for raster text recognition and the OCR steps behind them.
  * RasterOcr.Recognize cuts a bitmap into overlapping tiles, upscales each tile, sends it as PNG
  * through a caller-supplied transport, and maps the returned boxes back to image coordinates. It
- * drops boxes cut by inner tile edges and merges duplicates; GroupParagraphs can then join stacked
- * long lines. RasterOcrSession.Recognize matches that transport signature. It either exchanges
- * line-delimited JSON with a RapidOCR-json child process tied to a Windows job object or, when
- * that executable is absent, posts to the local Umi-OCR HTTP service. Both paths return JSON that
- * Parse turns into text boxes.
+ * drops boxes cut by inner tile edges that a neighbouring tile sees whole and merges duplicates;
+ * GroupParagraphs can then join stacked long lines. RasterOcrSession.Recognize matches that
+ * transport signature. It either exchanges line-delimited JSON with a RapidOCR-json child process
+ * tied to a Windows job object or, when that executable is absent, posts to the local Umi-OCR HTTP
+ * service. Both paths return JSON that Parse turns into text boxes.
  */
 using System;
 using System.Collections.Concurrent;
@@ -148,9 +148,11 @@ namespace Calsatix.PdfInfo
                             for (int p = 0; p < 8; p += 2) { item.Box[p] = item.Box[p] / scale + x; item.Box[p+1] = item.Box[p+1] / scale + y; }
                             double left = MinX(item), top = MinY(item), right = MaxX(item), bottom = MaxY(item);
                             // A box within 2 pixels of a tile edge that borders another tile is
-                            // dropped, because the overlap lets the neighbouring tile see that
-                            // text whole. Edges on the image border never drop anything.
-                            if (x > 0 && left < x + 2 || y > 0 && top < y + 2 || x + width < bitmap.Width && right > x + width - 2 || y + height < bitmap.Height && bottom > y + height - 2) continue;
+                            // dropped when it is short enough to lie in the overlap, because the
+                            // neighbouring tile then sees that text whole; a longer one is kept,
+                            // since no tile sees it whole. Edges on the image border never drop
+                            // anything.
+                            if (right - left < overlap - 4 && (x > 0 && left < x + 2 || x + width < bitmap.Width && right > x + width - 2) || bottom - top < overlap - 4 && (y > 0 && top < y + 2 || y + height < bitmap.Height && bottom > y + height - 2)) continue;
                             // A text is also sent to review if it contains U+FFFD, the replacement
                             // character for undecodable output.
                             item.Review = item.Score < request.MinimumTextConfidence || item.Text.IndexOf('\uFFFD') >= 0;

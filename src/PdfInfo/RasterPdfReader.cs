@@ -128,6 +128,7 @@ namespace Calsatix.PdfInfo
                         {
                             var bbox = xobject.Elements.GetRectangle("/BBox");
                             double det = childTransform[0] * childTransform[3] - childTransform[1] * childTransform[2];
+                            bool outside = false;
                             foreach (var placement in Images.Skip(imagesBeforeChild))
                             {
                                 for (int dx = 0; dx < 2; dx++) for (int dy = 0; dy < 2; dy++)
@@ -144,10 +145,10 @@ namespace Calsatix.PdfInfo
                                         double py = (-childTransform[1] * x + childTransform[0] * y) / det;
                                         // A tolerance of 0.01 units absorbs rounding; a singular
                                         // transform is flagged outright.
-                                        if (Math.Abs(det) < 1e-12 || px < bbox.X1 - 0.01 || px > bbox.X2 + 0.01 || py < bbox.Y1 - 0.01 || py > bbox.Y2 + 0.01) UnsafeContent = true;
+                                        if (Math.Abs(det) < 1e-12 || px < bbox.X1 - 0.01 || px > bbox.X2 + 0.01 || py < bbox.Y1 - 0.01 || py > bbox.Y2 + 0.01) outside = true;
                                     }
                             }
-                            if (UnsafeContent) Warnings.Add("表单边界裁剪了图片，改用原生导入以保持外观。");
+                            if (outside) { UnsafeContent = true; Warnings.Add("表单边界裁剪了图片，改用原生导入以保持外观。"); }
                         }
                         ancestors.Remove(xobject);
                     }

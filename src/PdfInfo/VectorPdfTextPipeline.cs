@@ -3,7 +3,8 @@
  * rendering the page with PDFium and running the same OCR as the raster job. The page is rendered
  * at RenderDpi tile by tile, each tile at most RenderTileSize pixels square and drawn straight into
  * a 24-bit bitmap. Tiles overlap, laid out by RasterOcr.TileStarts as Recognize's are, so a text
- * cut by one tile's edge is read whole in a neighbour. The page becomes one PdfRasterImage whose
+ * cut by one tile's edge is read whole in a neighbour; one too long for that is kept as the pieces
+ * the tiles read. The page becomes one PdfRasterImage whose
  * Transform maps page pixels to page millimetres; its texts are filtered and grouped as
  * CompleteImage does, without tracing, since the page's lines are vectors already.
  */
@@ -66,9 +67,12 @@ namespace Calsatix.PdfInfo
                             for (int p = 0; p < 8; p += 2) { text.Box[p] += x; text.Box[p + 1] += y; }
                             // A text that comes within its own height of an edge bordering another
                             // tile may be cut there, even between two words, so it is left to the
-                            // neighbour that sees it whole. Edges on the page border drop nothing.
+                            // neighbour when it is short enough for that neighbour to see it whole;
+                            // a longer one is kept, since no tile sees it whole. Edges on the page
+                            // border drop nothing.
                             double near = RasterOcr.MaxY(text) - RasterOcr.MinY(text);
-                            if (x > 0 && RasterOcr.MinX(text) < x + near || y > 0 && RasterOcr.MinY(text) < y + near || x + tileWidth < width && RasterOcr.MaxX(text) > x + tileWidth - near || y + tileHeight < height && RasterOcr.MaxY(text) > y + tileHeight - near) continue;
+                            if (RasterOcr.MaxX(text) - RasterOcr.MinX(text) < overlap - 2 * near && (x > 0 && RasterOcr.MinX(text) < x + near || x + tileWidth < width && RasterOcr.MaxX(text) > x + tileWidth - near)
+                                || near < overlap - 2 * near && (y > 0 && RasterOcr.MinY(text) < y + near || y + tileHeight < height && RasterOcr.MaxY(text) > y + tileHeight - near)) continue;
                             RasterOcr.AddUnique(image.Texts, text);
                         }
                     }

@@ -104,11 +104,14 @@ namespace Calsatix.PdfInfo.Tests
         [Fact]
         public void RecognizeMapsTileBoxesBackDropsCutOnesAndFlagsWeakOnes()
         {
-            // Tiles of 1200 with overlap 200 start at x 0 and 800; each is sent enlarged twice.
+            // Tiles of 1200 with overlap 200 start at x 0 and 800; each is sent enlarged twice. A
+            // box cut by an inner edge is dropped only when it fits in the overlap.
             var sizes = new System.Collections.Generic.List<Size>();
             var reply = Reply(
                 Entry("KEEP", .9, 100, 100, 300, 140),
                 Entry("EDGE", .95, 2300, 100, 2399, 140),
+                Entry("LONG", .9, 1400, 200, 2399, 240),
+                Entry("LEFT", .9, 0, 300, 1000, 340),
                 Entry("WEAK", .5, 1000, 400, 1200, 440),
                 Entry("BAD\uFFFD", .99, 1000, 500, 1200, 540),
                 Entry("  ", .9, 0, 0, 50, 50),
@@ -121,7 +124,7 @@ namespace Calsatix.PdfInfo.Tests
                     return (JObject)reply.DeepClone();
                 });
                 Assert.Equal(new[] { new Size(2400, 600), new Size(2400, 600) }, sizes);
-                Assert.Equal(new[] { "KEEP 50,50", "KEEP 850,50", "EDGE 1950,50", "WEAK 500,200 review", "WEAK 1300,200 review", "BAD\uFFFD 500,250 review", "BAD\uFFFD 1300,250 review" },
+                Assert.Equal(new[] { "KEEP 50,50", "KEEP 850,50", "EDGE 1950,50", "LONG 700,100", "LONG 1500,100", "LEFT 0,150", "LEFT 800,150", "WEAK 500,200 review", "WEAK 1300,200 review", "BAD\uFFFD 500,250 review", "BAD\uFFFD 1300,250 review" },
                     texts.Select(t => t.Text + " " + t.Box[0] + "," + t.Box[1] + (t.Review ? " review" : "")));
                 Assert.Empty(RasterOcr.Recognize(bitmap, new PdfRasterRequest(), s => { }, png => new JObject { ["code"] = 101, ["data"] = "" }));
                 var error = Assert.Throws<InvalidOperationException>(() => RasterOcr.Recognize(bitmap, new PdfRasterRequest(), s => { }, png => new JObject { ["code"] = 102, ["data"] = "busy" }));

@@ -19,7 +19,7 @@ namespace Calsatix.PdfInfo.Tests
         {
             System.Action<XGraphics> frame = g => { g.DrawRectangle(XPens.Black, 36, 36, Width - 72, Height - 72); g.DrawLine(XPens.Black, 36, 600, Width - 36, 600); };
             return MakePdf(Path.Combine(folder, "plan.pdf"), Width, Height, 0,
-                g => { frame(g); Text(14, Left, 100, "COVER")(g); },
+                g => { frame(g); Text(14, Left, 100, "COVER")(g); Text(14, Left, 300, "MAIN SWITCHBOARD FEEDER CABLE TO PUMP HOUSE 3")(g); },
                 g => { frame(g); for (int i = 0; i < Lines.Length; i++) Text(14, Left, Baselines[i], Lines[i])(g); },
                 g => frame(g));
         }
@@ -63,6 +63,10 @@ namespace Calsatix.PdfInfo.Tests
             string folder = Folder(), pdf = ThreePages(folder);
             var image = ReadPage(folder, pdf, 2, 150, 700).Images.Single();
             AssertTextsWhereDrawn(image);
+            // The cover's long line lies whole in no 700-pixel tile, so its pieces are kept.
+            var pieces = ReadPage(folder, pdf, 1, 150, 700).Images.Single().Texts.Select(t => t.Text);
+            Assert.Contains(pieces, t => t.StartsWith("MAIN SWITCH"));
+            Assert.Contains(pieces, t => t.EndsWith("HOUSE 3"));
             image = ReadPage(folder, pdf, 2, 200).Images.Single();
             Assert.Equal((1654, 2339), (image.Width, image.Height));
             AssertTextsWhereDrawn(image);
