@@ -4,9 +4,9 @@
  * at RenderDpi tile by tile, each tile at most RenderTileSize pixels square and drawn straight into
  * a 24-bit bitmap. Tiles overlap, laid out by RasterOcr.TileStarts as Recognize's are, so a text
  * cut by one tile's edge is read whole in a neighbour; one too long for that is kept as the pieces
- * the tiles read. The page becomes one PdfRasterImage whose
- * Transform maps page pixels to page millimetres; its texts are filtered and grouped as
- * CompleteImage does, without tracing, since the page's lines are vectors already.
+ * the tiles read. The page becomes one PdfRasterImage whose Transform maps page pixels to page
+ * millimetres; its texts are filtered and grouped as CompleteImage does, without tracing, since
+ * the page's lines are vectors already.
  */
 using Calsatix.Pdf;
 using System;
