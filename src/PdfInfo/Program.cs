@@ -4,7 +4,6 @@
  * error.
  */
 using System;
-using System.Collections.Concurrent;
 using System.IO;
 using System.Text;
 using PdfSharp.Pdf;
