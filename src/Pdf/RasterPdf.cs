@@ -245,10 +245,9 @@ namespace Calsatix.PdfInfo
             var result = new List<PdfRasterText>(); var used = new HashSet<PdfRasterText>();
             // Lines already claimed by an earlier paragraph are skipped through the used set. Each
             // line is added once, either alone or inside a group.
-            foreach (PdfRasterText first0 in lines.OrderBy(MinY).ThenBy(MinX))
+            foreach (PdfRasterText first in lines.OrderBy(MinY).ThenBy(MinX))
             {
-                if (!used.Add(first0)) continue;
-                PdfRasterText first = first0;
+                if (!used.Add(first)) continue;
                 // Only long lines (35+ characters) whose top edge is level within 2 pixels can
                 // start a paragraph; all others pass through unchanged.
                 bool latin = first.Text.Length >= 35 && Math.Abs(first.Box[3]-first.Box[1]) <= 2;

@@ -186,7 +186,6 @@ namespace Calsatix.PdfInfo
         /// </summary>
         internal static double[] PixelTransform(PdfPage page, double[] matrix, int width, int height)
         {
-            var box = page.CropBox;
             var origin = PagePoint(page, matrix[2] + matrix[4], matrix[3] + matrix[5]);
             var right = PagePoint(page, matrix[0] + matrix[2] + matrix[4], matrix[1] + matrix[3] + matrix[5]);
             var upsideDown = PagePoint(page, matrix[4], matrix[5]);
