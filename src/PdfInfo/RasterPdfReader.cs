@@ -188,8 +188,8 @@ namespace Calsatix.PdfInfo
         {
             var origin = PagePoint(page, matrix[2] + matrix[4], matrix[3] + matrix[5]);
             var right = PagePoint(page, matrix[0] + matrix[2] + matrix[4], matrix[1] + matrix[3] + matrix[5]);
-            var upsideDown = PagePoint(page, matrix[4], matrix[5]);
-            return new[] { (right[0] - origin[0]) / width, (right[1] - origin[1]) / width, (upsideDown[0] - origin[0]) / height, (upsideDown[1] - origin[1]) / height, origin[0], origin[1] };
+            var bottom = PagePoint(page, matrix[4], matrix[5]);
+            return new[] { (right[0] - origin[0]) / width, (right[1] - origin[1]) / width, (bottom[0] - origin[0]) / height, (bottom[1] - origin[1]) / height, origin[0], origin[1] };
         }
 
         /// <summary>
