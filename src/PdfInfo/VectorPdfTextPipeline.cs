@@ -70,9 +70,9 @@ namespace Calsatix.PdfInfo
                             // neighbour when it is short enough for that neighbour to see it whole;
                             // a longer one is kept, since no tile sees it whole. Edges on the page
                             // border drop nothing.
-                            double near = RasterOcr.MaxY(text) - RasterOcr.MinY(text);
-                            if (RasterOcr.MaxX(text) - RasterOcr.MinX(text) < overlap - 2 * near && (x > 0 && RasterOcr.MinX(text) < x + near || x + tileWidth < width && RasterOcr.MaxX(text) > x + tileWidth - near)
-                                || near < overlap - 2 * near && (y > 0 && RasterOcr.MinY(text) < y + near || y + tileHeight < height && RasterOcr.MaxY(text) > y + tileHeight - near)) continue;
+                            double textHeight = RasterOcr.MaxY(text) - RasterOcr.MinY(text);
+                            if (RasterOcr.MaxX(text) - RasterOcr.MinX(text) < overlap - 2 * textHeight && (x > 0 && RasterOcr.MinX(text) < x + textHeight || x + tileWidth < width && RasterOcr.MaxX(text) > x + tileWidth - textHeight)
+                                || textHeight < overlap - 2 * textHeight && (y > 0 && RasterOcr.MinY(text) < y + textHeight || y + tileHeight < height && RasterOcr.MaxY(text) > y + tileHeight - textHeight)) continue;
                             RasterOcr.AddUnique(image.Texts, text);
                         }
                     }
