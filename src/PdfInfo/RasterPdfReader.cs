@@ -111,10 +111,10 @@ namespace Calsatix.PdfInfo
                         // content throws.
                         if (!ancestors.Add(xobject)) throw new InvalidDataException("PDF 表单循环引用。");
                         var matrix = new[] { 1.0, 0, 0, 1, 0, 0 };
-                        var mv = xobject.Elements.GetArray("/Matrix");
+                        var matrixArray = xobject.Elements.GetArray("/Matrix");
                         // A /Matrix that does not have six entries is ignored, and the identity is
                         // kept.
-                        if (mv != null && mv.Elements.Count == 6) for (int i = 0; i < 6; i++) matrix[i] = mv.Elements.GetReal(i);
+                        if (matrixArray != null && matrixArray.Elements.Count == 6) for (int i = 0; i < 6; i++) matrix[i] = matrixArray.Elements.GetReal(i);
                         var childTransform = Multiply(ctm, matrix);
                         int imagesBeforeChild = Images.Count;
                         // A form without its own /Resources uses those of its caller.
